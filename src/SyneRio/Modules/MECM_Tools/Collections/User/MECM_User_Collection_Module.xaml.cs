@@ -7,7 +7,6 @@ using System.Windows.Input;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
 using static BELBELIO.Modules.MECM_Tools.MECM_Tools_Class;
-using RootClass = BELBELIO.RootObjects.RootObjects;
 using TextBox = System.Windows.Controls.TextBox;
 using SyneRio.Properties;
 using System.ComponentModel;
@@ -502,7 +501,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
 
 
                     IResultObject insertRule = MECMConnection.CreateInstance("SMS_CollectionRuleDirect");
-                    insertRule["ResourceClassName"].StringValue = "SMS_R_System";
+                    insertRule["ResourceClassName"].StringValue = "SMS_R_User";
                     insertRule["ResourceID"].IntegerValue = resouceId;
 
                     Dictionary<String, Object> inParams = new Dictionary<String, Object>();
