@@ -1,7 +1,6 @@
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
 using BELBELIO.RootObjects.Forms;
-using SyneRio.Configuration;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
