@@ -6,9 +6,16 @@ using System.Collections.Generic;
 
 namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
 {
-    public class WqlConnectionManager
+    public class WqlConnectionManager : IDisposable
     {
         public WqlConnectionManager(SmsNamedValuesDictionary namedValues)
+        {
+        }
+
+        /// <summary>
+        /// Holds nothing to release: the site lives in memory.
+        /// </summary>
+        public void Dispose()
         {
         }
 

@@ -85,15 +85,15 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
             try
             {
 
-                if (AvailableDate is null)
+                if (String.IsNullOrWhiteSpace(AvailableDate.Text))
                 {
                     Notifications.NLA("Please enter the Available Date.", Alert_Objects.CE_Alert_Level.Alert_Error);
                     return;
                 }
 
-                if (DeadlineDate is null)
+                if (String.IsNullOrWhiteSpace(DeadlineDate.Text))
                 {
-                    DeadlineDate = AvailableDate;
+                    DeadlineDate.Text = AvailableDate.Text;
                 }
 
                 string Script = "";
@@ -354,6 +354,11 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         /// </summary>
         private void Refresh_Computer_Collection_List()
         {
+            // The bar spins while a refresh runs. A second one would fill the same list at once.
+            if (Computer_Collection_ProgressBar.IsIndeterminate)
+            {
+                return;
+            }
             Computer_Collection_Search_Textbox.Text = "";
             Computer_Collections_Display_Listbox.Items.Clear();
 
@@ -378,6 +383,10 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         /// </summary>
         private void Computer_CollectionRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Notifications.NLA("Refreshing the computer collection list failed." + Environment.NewLine + e.Error.Message, Alert_Objects.CE_Alert_Level.General_Error);
+            }
             Computer_Collections_Display_Listbox.SelectedItems.Clear();
 
             // Each ListBoxItem shows DisplayName, and the whole List_Info is kept in Tag for
@@ -441,6 +450,11 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         #region User Collection
         private void Refresh_User_Collection_List()
         {
+            // The bar spins while a refresh runs. A second one would fill the same list at once.
+            if (User_Collection_ProgressBar.IsIndeterminate)
+            {
+                return;
+            }
             User_Collection_Search_Textbox.Text = "";
             User_Collections_Display_Listbox.Items.Clear();
 
@@ -461,6 +475,10 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
         private void User_CollectionRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Notifications.NLA("Refreshing the user collection list failed." + Environment.NewLine + e.Error.Message, Alert_Objects.CE_Alert_Level.General_Error);
+            }
             User_Collections_Display_Listbox.SelectedItems.Clear();
 
             foreach (List_Info LI in User_CollectionList)
@@ -511,6 +529,11 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         #region Application
         private void Refresh_Application_List()
         {
+            // The bar spins while a refresh runs. A second one would fill the same list at once.
+            if (Applications_ProgressBar.IsIndeterminate)
+            {
+                return;
+            }
             Application_Search_Textbox.Text = "";
             Application_Display_Listbox.Items.Clear();
 
@@ -531,6 +554,10 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
         private void ApplicationRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Notifications.NLA("Refreshing the application list failed." + Environment.NewLine + e.Error.Message, Alert_Objects.CE_Alert_Level.General_Error);
+            }
             Application_Display_Listbox.SelectedItems.Clear();
 
             foreach (List_Info LI in ApplicationsList)
@@ -585,6 +612,11 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         #region Package
         private void Refresh_Package_List()
         {
+            // The bar spins while a refresh runs. A second one would fill the same list at once.
+            if (Packages_ProgressBar.IsIndeterminate)
+            {
+                return;
+            }
             Package_Search_Textbox.Text = "";
             Package_Display_Listbox.Items.Clear();
 
@@ -605,6 +637,10 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
         private void PackageRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Notifications.NLA("Refreshing the package list failed." + Environment.NewLine + e.Error.Message, Alert_Objects.CE_Alert_Level.General_Error);
+            }
             Package_Display_Listbox.SelectedItems.Clear();
 
             foreach (List_Info LI in PackagesList)
@@ -702,14 +738,14 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         }
 
         /// <summary>
-        /// Default schedule is today at 6:00 PM for both availability and deadline. In a custom
-        /// format, "/" is replaced by the current culture's date separator.
+        /// Default schedule is today at 6:00 PM for both availability and deadline. The date is
+        /// written as the current culture's short date, which is how Generate_Script parses it.
         /// </summary>
         private void Reset_Deadlines()
         {
-            AvailableDate.Text = DateTime.Today.ToString("MM/dd/yyyy");
+            AvailableDate.Text = DateTime.Today.ToShortDateString();
             AvailableTime.Text = "6:00 PM";
-            DeadlineDate.Text = DateTime.Today.ToString("MM/dd/yyyy");
+            DeadlineDate.Text = DateTime.Today.ToShortDateString();
             DeadlineTime.Text = "6:00 PM";
         }
 

@@ -87,6 +87,10 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		private void CollectionRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Error != null)
+			{
+				loga("Error refreshing collection list. " + e.Error.Message);
+			}
 			Search_Collection();
 		}
 		private void CollectionRefresher_DoWork(object sender, DoWorkEventArgs e)
@@ -95,10 +99,11 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			{
 				return;
 			}
-			// Filled on the worker thread. The filtered view is only rebuilt in
-			// RunWorkerCompleted, on the UI thread. When not connected, the previous list is kept
-			// and searched again.
-			CollectionList.Clear();
+			// Filled into a new list on the worker thread and swapped in whole when done, so a
+			// search or a second refresh meanwhile never sees it half filled. The filtered view is
+			// only rebuilt in RunWorkerCompleted, on the UI thread. When not connected, the
+			// previous list is kept and searched again.
+			List<Collection_Info> NewCollectionList = new List<Collection_Info>();
 			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2") as WqlQueryResultsObject;
 			if (CollectionListResult != null)
 			{
@@ -117,9 +122,10 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 						MemberCount = row.PropertyList["MemberCount"] ?? "",
 						ToolTip = properties
 					};
-					CollectionList.Add(Cinfo);
+					NewCollectionList.Add(Cinfo);
 				}
 			}
+			CollectionList = NewCollectionList;
 			return;
 		}
 		private String ListDeployments(String CollectionName)
@@ -227,7 +233,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		private WqlResultObject GetCollectionByName(String CollectionName)
 		{
 			if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected()) { return null; }
-			String CollectionQuery = String.Format("SELECT * FROM SMS_Collection Where Name = '" + EscapeWql(CollectionName) + "' AND CollectionType = 2", CultureInfo.InvariantCulture);
+			String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 2", EscapeWql(CollectionName));
 
 			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
 			if (CollectionListResult == null) { return null; }
@@ -244,7 +250,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		private WqlResultObject GetCollectionById(String CollectionId)
 		{
 			if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected()) { return null; }
-			String CollectionQuery = String.Format("SELECT * FROM SMS_Collection Where CollectionID = '" + EscapeWql(CollectionId) + "' AND CollectionType = 2", CultureInfo.InvariantCulture);
+			String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where CollectionID = '{0}' AND CollectionType = 2", EscapeWql(CollectionId));
 
 			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
 			if (CollectionListResult == null) { return null; }
@@ -462,7 +468,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			CollectionProgressBar.Minimum = 0;
 			CollectionProgressBar.Value = 0;
 
-			String CollectionQuery = String.Format("SELECT * FROM SMS_Collection Where Name = '" + EscapeWql(Search_Textbox.Text) + "' AND CollectionType = 2", CultureInfo.InvariantCulture);
+			String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 2", EscapeWql(Search_Textbox.Text));
 			WqlResultObject UpdateCollection = null;
 
 			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
@@ -638,7 +644,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 						return;
 					}
 
-					String CollectionQuery = String.Format("SELECT * FROM SMS_Collection Where Name = '" + EscapeWql(((Collection_Info)Collection_List.SelectedItem).Name) + "' AND CollectionType = 2", CultureInfo.InvariantCulture);
+					String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 2", EscapeWql(((Collection_Info)Collection_List.SelectedItem).Name));
 					WqlResultObject UpdateCollection = null;
 
 					var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
@@ -663,18 +669,18 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		public void DeleteCollection(WqlConnectionManager connection, string collectionIDToDelete)
 		{
-			loga(($"Removing Collection ({((ListBoxItem)Collection_List.SelectedItem).Content})"));
+			loga(($"Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name})"));
 
 			try
 			{
 				// The instance path is keyed by CollectionID, escaped the same way as WQL
 				// literals.
 				connection.GetInstance("SMS_Collection.CollectionID='" + EscapeWql(collectionIDToDelete) + "'").Delete();
-				loga(($"Removed Collection ({((ListBoxItem)Collection_List.SelectedItem).Content})"));
+				loga(($"Removed Collection ({((Collection_Info)Collection_List.SelectedItem).Name})"));
 			}
 			catch (Microsoft.ConfigurationManagement.ManagementProvider.SmsException e)
 			{
-				loga(($"Error Removing Collection ({((ListBoxItem)Collection_List.SelectedItem).Content}: {e.Message})"));
+				loga(($"Error Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name}: {e.Message})"));
 			}
 		}
 		private void CollectionAddType_SelectionChanged(object sender, SelectionChangedEventArgs e)

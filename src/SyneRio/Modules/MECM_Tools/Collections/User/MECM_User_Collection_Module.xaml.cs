@@ -74,18 +74,24 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
 
         private void CollectionRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                loga("Error refreshing collection list. " + e.Error.Message);
+            }
             // Runs on the UI thread after the worker finishes, applying the current search text to
             // the freshly loaded list.
             Search_Collection();
         }
 
         /// <summary>
-        /// Runs on a worker thread. When not connected, the existing list is kept.
+        /// Runs on a worker thread. When not connected, the existing list is kept. The rows go into
+        /// a new list that is swapped in whole when done, so a search or a second refresh meanwhile
+        /// never sees it half filled.
         /// </summary>
         private void CollectionRefresher_DoWork(object sender, DoWorkEventArgs e)
         {
             if (!isMECM_Connected()) return;
-            CollectionList.Clear();
+            List<Collection_Info> NewCollectionList = new List<Collection_Info>();
             if (MECMConnection.QueryProcessor.ExecuteQuery(
                 "SELECT * FROM SMS_Collection WHERE CollectionType = 1") is WqlQueryResultsObject objQueryResults)
                 foreach (WqlResultObject objResult in objQueryResults)
@@ -100,8 +106,9 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                         MemberCount = objResult.PropertyList["MemberCount"]??"",
                         ToolTip = ToolTip
                     };
-                    CollectionList.Add(info_collection);
+                    NewCollectionList.Add(info_collection);
                 }
+            CollectionList = NewCollectionList;
         }
 
         private string ListDeployments(string CollectionName)
@@ -225,7 +232,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         {
             if (!isMECM_Connected()) return null;
             string strQuery = string.Format(
-                "SELECT * FROM SMS_Collection Where Name = '" + EscapeWql(CollectionName) + "' AND CollectionType = 1");
+                "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 1", EscapeWql(CollectionName));
             WqlQueryResultsObject result_collection = MECMConnection.QueryProcessor.ExecuteQuery(strQuery)
                 as WqlQueryResultsObject;
             if (result_collection == null) return null;
@@ -243,7 +250,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         {
             if (!isMECM_Connected()) return null;
             string strQuery = string.Format(
-                "SELECT * FROM SMS_Collection Where CollectionID = '" + EscapeWql(CollectionId) + "' AND CollectionType = 1");
+                "SELECT * FROM SMS_Collection Where CollectionID = '{0}' AND CollectionType = 1", EscapeWql(CollectionId));
             WqlQueryResultsObject result_collection = MECMConnection.QueryProcessor.ExecuteQuery(strQuery)
                 as WqlQueryResultsObject;
             if (result_collection == null) return null;
@@ -456,7 +463,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
             CollectionProgressBar.Value = 0;
             string strQuery =
                 string.Format(
-                    "SELECT * FROM SMS_Collection Where Name = '" + EscapeWql(Search_Textbox.Text) + "' AND CollectionType = 1");
+                    "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 1", EscapeWql(Search_Textbox.Text));
             WqlResultObject? Collection_Info = null;
             // Unlike GetCollectionByName, the last match wins here. If there is no match the
             // method returns without logging.
@@ -633,13 +640,17 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         {
             if (e.Key == Key.Delete)
             {
+                if (Collection_List.SelectedItem == null)
+                {
+                    return;
+                }
                 try
                 {
                     // Any answer other than No goes ahead.
                     if (System.Windows.MessageBox.Show("Are you sure you want to delete the selected collection(s)?", "Delete collection(s)", MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No)
                         return;
                     string strQuery = string.Format(
-                        $"SELECT * FROM SMS_Collection Where Name = '{EscapeWql(((Collection_Info)Collection_List.SelectedItem).Name)}' AND CollectionType = 1");
+                        "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 1", EscapeWql(((Collection_Info)Collection_List.SelectedItem).Name));
                     WqlResultObject collectionObject = default;
                     if (MECMConnection.QueryProcessor.ExecuteQuery(strQuery)
                         is WqlQueryResultsObject wqlResults)
@@ -667,15 +678,15 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         public void DeleteCollection(WqlConnectionManager connection,
             string collectionIDToDelete)
         {
-            loga($"Removing Collection ({((ListBoxItem)Collection_List.SelectedItem).Content})");
+            loga($"Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name})");
             try
             {
                 connection.GetInstance("SMS_Collection.CollectionID='" + collectionIDToDelete + "'").Delete();
-                loga($"Removed Collection ({((ListBoxItem)Collection_List.SelectedItem).Content})");
+                loga($"Removed Collection ({((Collection_Info)Collection_List.SelectedItem).Name})");
             }
             catch (SmsException err)
             {
-                loga($"Error Removing Collection ({((ListBoxItem)Collection_List.SelectedItem).Content}: {err.Message})");
+                loga($"Error Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name}: {err.Message})");
             }
         }
 
