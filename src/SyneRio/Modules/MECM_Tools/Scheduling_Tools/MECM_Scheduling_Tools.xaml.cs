@@ -450,7 +450,6 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         #region User Collection
         private void Refresh_User_Collection_List()
         {
-            // The bar spins while a refresh runs. A second one would fill the same list at once.
             if (User_Collection_ProgressBar.IsIndeterminate)
             {
                 return;
@@ -529,7 +528,6 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         #region Application
         private void Refresh_Application_List()
         {
-            // The bar spins while a refresh runs. A second one would fill the same list at once.
             if (Applications_ProgressBar.IsIndeterminate)
             {
                 return;
@@ -612,7 +610,6 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         #region Package
         private void Refresh_Package_List()
         {
-            // The bar spins while a refresh runs. A second one would fill the same list at once.
             if (Packages_ProgressBar.IsIndeterminate)
             {
                 return;
