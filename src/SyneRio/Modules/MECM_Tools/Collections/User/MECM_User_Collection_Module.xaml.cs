@@ -537,7 +537,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         public int GetResourceId(string UserName)
         {
             int result = -1;
-            new WqlConnectionManager(new SmsNamedValuesDictionary());
+            using var wqlConnection = new WqlConnectionManager(new SmsNamedValuesDictionary());
             foreach (IResultObject instance in MECMConnection.QueryProcessor
                          .ExecuteQuery("Select ResourceID From SMS_R_User Where UniqueUserName ='" +
                                        EscapeWqlQuote(UserName) + "'"))
@@ -551,7 +551,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         public int DeleteResource(string UserName)
         {
             int result = -1;
-            new WqlConnectionManager(new SmsNamedValuesDictionary());
+            using var wqlConnection = new WqlConnectionManager(new SmsNamedValuesDictionary());
             foreach (IResultObject instance in MECMConnection.QueryProcessor
                          .ExecuteQuery("Select ResourceID From SMS_R_User Where UniqueUserName ='" +
                                        EscapeWqlQuote(UserName) + "'"))
