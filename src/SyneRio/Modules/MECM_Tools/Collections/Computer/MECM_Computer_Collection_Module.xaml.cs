@@ -4,34 +4,18 @@ using BELBELIO.RootObjects.Forms;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Data;
-using System.Windows.Documents;
-using System.Windows.Forms;
 using System.Windows.Input;
 using static BELBELIO.Modules.MECM_Tools.MECM_Tools_Class;
-using Message_Window = BELBELIO.RootObjects.Forms.Message_Window;
-using Binding = System.Windows.Data.Binding;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Control = System.Windows.Controls.Control;
-using DataFormats = System.Windows.DataFormats;
-using DragDrop = System.Windows.DragDrop;
-using ListView = System.Windows.Controls.ListView;
-using Orientation = System.Windows.Controls.Orientation;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = System.Windows.MessageBox;
-using Image = System.Windows.Controls.Image;
 
 
 namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 {
-    public partial class MECM_Computer_Collection_Module : System.Windows.Controls.Page
+    public partial class MECM_Computer_Collection_Module : Page
     {
         /// <summary>
         /// Boxed and handed to the thread pool. Being a struct, each queued item gets its own copy.
@@ -95,7 +79,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		private void CollectionRefresher_DoWork(object sender, DoWorkEventArgs e)
 		{
-			if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected())
+			if (!isMECM_Connected())
 			{
 				return;
 			}
@@ -104,7 +88,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			// only rebuilt in RunWorkerCompleted, on the UI thread. When not connected, the
 			// previous list is kept and searched again.
 			List<Collection_Info> NewCollectionList = new List<Collection_Info>();
-			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2") as WqlQueryResultsObject;
+			var CollectionListResult = MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2") as WqlQueryResultsObject;
 			if (CollectionListResult != null)
 			{
 				foreach (WqlResultObject row in CollectionListResult)
@@ -135,7 +119,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			// and lists nothing.
 			String DeploymentQuery = String.Format("SELECT * FROM SMS_ApplicationAssignment Where TargetCollectionID = '" + GetCollectionByName(CollectionName)?.PropertyList["CollectionID"] + "'", CultureInfo.InvariantCulture);
 
-			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(DeploymentQuery) as WqlQueryResultsObject;
+			var CollectionListResult = MECMConnection.QueryProcessor.ExecuteQuery(DeploymentQuery) as WqlQueryResultsObject;
 			if (CollectionListResult != null)
 			{
 				foreach (WqlResultObject row in CollectionListResult)
@@ -166,7 +150,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 				false;
 			});
 		}
-		private void Collection_List_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+		private void Collection_List_MouseUp(object sender, MouseButtonEventArgs e)
 		{
 			if (Collection_List.SelectedItem != null)
 			{
@@ -197,7 +181,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 						// Int32.Parse throws on non-numeric folder text. The catch below then logs
 						// a creation error even though the collection already exists on the
 						// server.
-						MoveConsoleFolderItem(BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection, UpdateCollection["CollectionID"].StringValue, 5000, 0, Int32.Parse(ParentFolderID_TextBlock.Text));
+						MoveConsoleFolderItem(MECMConnection, UpdateCollection["CollectionID"].StringValue, 5000, 0, Int32.Parse(ParentFolderID_TextBlock.Text));
 					}
 				}
 				catch (Exception ex)
@@ -232,10 +216,10 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		private WqlResultObject GetCollectionByName(String CollectionName)
 		{
-			if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected()) { return null; }
+			if (!isMECM_Connected()) { return null; }
 			String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 2", EscapeWql(CollectionName));
 
-			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
+			var CollectionListResult = MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
 			if (CollectionListResult == null) { return null; }
 			WqlResultObject Collection = null;
 			// Only the first match is used. The result is null when disconnected, when the query
@@ -249,10 +233,10 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		private WqlResultObject GetCollectionById(String CollectionId)
 		{
-			if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected()) { return null; }
+			if (!isMECM_Connected()) { return null; }
 			String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where CollectionID = '{0}' AND CollectionType = 2", EscapeWql(CollectionId));
 
-			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
+			var CollectionListResult = MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
 			if (CollectionListResult == null) { return null; }
 			WqlResultObject Collection = null;
 			foreach (WqlResultObject row in CollectionListResult)
@@ -290,7 +274,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 				this.loga("Adding SQL Query Computers to Collection ");
 				// The rule name is a hash of the current UTC time plus the name count, for example
 				// "<hash> - 60".
-				QueryName = System.DateTime.UtcNow.GetHashCode() + " - " + ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
+				QueryName = DateTime.UtcNow.GetHashCode() + " - " + ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
 				Query = "select *  from  SMS_R_System where SMS_R_System.Name in (";
 				string[] ComputerArray = ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 				foreach (String Non_Trimmed_ComputerName in ComputerArray)
@@ -308,11 +292,11 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			else
 			{
 				this.loga("Adding SQL Query Collection");
-				QueryName = System.DateTime.UtcNow.GetHashCode() + " - Custom SQL String";
+				QueryName = DateTime.UtcNow.GetHashCode() + " - Custom SQL String";
 				Query = ComputerList.ToString();
 			}
 			// Add to Collection
-			CollectionAddQuery(BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection, UpdateCollection, Query, QueryName);
+			CollectionAddQuery(MECMConnection, UpdateCollection, Query, QueryName);
 
 			// The built query is discarded and the input cleared once the rule has been submitted.
 			Query = "";
@@ -367,7 +351,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 					loga("Error refreshing collection. " + ex.Message);
 				}
 			}
-			catch (Microsoft.ConfigurationManagement.ManagementProvider.SmsException e)
+			catch (SmsException e)
 			{
 				this.loga("Failed to create collection. Error: " + e.Message);
 			}
@@ -398,7 +382,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 					this.Dispatcher.Invoke(PBUc, 1);
 					return;
 				}
-				IResultObject CollectionRule = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.CreateInstance("SMS_CollectionRuleDirect");
+				IResultObject CollectionRule = MECMConnection.CreateInstance("SMS_CollectionRuleDirect");
 
 				// Setting the properties
 				CollectionRule["ResourceClassName"].StringValue = "SMS_R_System";
@@ -422,7 +406,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		private WqlResultObject CreateCollection(String Collection_Name)
 		{
-			WqlResultObject Collection = (WqlResultObject)BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.CreateInstance("SMS_Collection");
+			WqlResultObject Collection = (WqlResultObject)MECMConnection.CreateInstance("SMS_Collection");
 			Collection["Name"].StringValue = Collection_Name;
 			Collection["Comment"].StringValue = "";
 
@@ -471,7 +455,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 2", EscapeWql(Search_Textbox.Text));
 			WqlResultObject UpdateCollection = null;
 
-			var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
+			var CollectionListResult = MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
 			if (CollectionListResult != null)
 			{
 				// Unlike the lookup helpers, this keeps the last matching row. A missing
@@ -504,7 +488,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 						this.loga("No ResourceID found for (" + Non_Trimmed_ComputerName + ")");
 						continue;
 					}
-					IResultObject CollectionRule = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.CreateInstance("SMS_CollectionRuleDirect");
+					IResultObject CollectionRule = MECMConnection.CreateInstance("SMS_CollectionRuleDirect");
 
 					// Setting the properties
 					CollectionRule["ResourceClassName"].StringValue = "SMS_R_System";
@@ -540,18 +524,18 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		public int GetResourceId(String ComputerName)
 		{
 			int ResourceId = -1;
-			foreach (IResultObject ComputerResult in BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("Select ResourceID From SMS_R_System Where Name ='" + EscapeWql(ComputerName) + "'"))
+			foreach (IResultObject ComputerResult in MECMConnection.QueryProcessor.ExecuteQuery("Select ResourceID From SMS_R_System Where Name ='" + EscapeWql(ComputerName) + "'"))
 			{
 				// Every row overwrites ResourceId, so when several systems share a name the last
 				// one wins. With no match the result stays -1.
-				ResourceId = System.Convert.ToInt32(ComputerResult["ResourceID"].StringValue);
+				ResourceId = Convert.ToInt32(ComputerResult["ResourceID"].StringValue);
 			}
 			return ResourceId;
 		}
 		public int DeleteResource(String ComputerName)
 		{
 			int Deleted = -1;
-			foreach (IResultObject ComputerResult in BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("Select ResourceID From SMS_R_System Where Name ='" + EscapeWql(ComputerName) + "'"))
+			foreach (IResultObject ComputerResult in MECMConnection.QueryProcessor.ExecuteQuery("Select ResourceID From SMS_R_System Where Name ='" + EscapeWql(ComputerName) + "'"))
 			{
 				// Deletes every SMS_R_System record with this name, not just one.
 				ComputerResult.Delete();
@@ -574,7 +558,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 
 				connection.ExecuteMethod("SMS_ObjectContainerItem", "MoveMembers", inParams);
 			}
-			catch (Microsoft.ConfigurationManagement.ManagementProvider.SmsException e)
+			catch (SmsException e)
 			{
 				loga("Failed to move folder item. Error: " + e.Message);
 				throw;
@@ -584,7 +568,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		private delegate void LogAcallback(string text);
 		private void loga(string log)
 		{
-			OutPut_Log.Text = OutPut_Log.Text + System.DateTime.Now.ToString() + " " + log + Environment.NewLine;
+			OutPut_Log.Text = OutPut_Log.Text + DateTime.Now.ToString() + " " + log + Environment.NewLine;
 
 			// Keeps the log at 5000 lines by dropping the oldest line until under the limit.
 			while (this.OutPut_Log.LineCount > 5000)
@@ -647,7 +631,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 					String CollectionQuery = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 2", EscapeWql(((Collection_Info)Collection_List.SelectedItem).Name));
 					WqlResultObject UpdateCollection = null;
 
-					var CollectionListResult = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
+					var CollectionListResult = MECMConnection.QueryProcessor.ExecuteQuery(CollectionQuery) as WqlQueryResultsObject;
 					if (CollectionListResult != null)
 					{
 						foreach (WqlResultObject row in CollectionListResult)
@@ -678,7 +662,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 				connection.GetInstance("SMS_Collection.CollectionID='" + EscapeWql(collectionIDToDelete) + "'").Delete();
 				loga(($"Removed Collection ({((Collection_Info)Collection_List.SelectedItem).Name})"));
 			}
-			catch (Microsoft.ConfigurationManagement.ManagementProvider.SmsException e)
+			catch (SmsException e)
 			{
 				loga(($"Error Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name}: {e.Message})"));
 			}
@@ -699,7 +683,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		{
 			Search_Collection();
 		}
-		private void Info_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+		private void Info_MouseUp(object sender, MouseButtonEventArgs e)
 		{
 			Message_Window Message_Window = new Message_Window();
 			Message_Window.Message_Text.Text = ((Image)sender).ToolTip.ToString();
