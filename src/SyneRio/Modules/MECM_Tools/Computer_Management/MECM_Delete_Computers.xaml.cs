@@ -9,14 +9,14 @@ using System.Windows;
 using System.Windows.Controls;
 namespace SyneRio.Modules.MECM_Tools.Computer_Management
 {
-    public partial class MECM_Delete_Computers : System.Windows.Controls.Page
+    public partial class MECM_Delete_Computers : Page
     {
         private List<string> CollectionList = new List<string>();
         public MECM_Delete_Computers()
         {
             InitializeComponent();
         }
-        private void RemoveComputers_Button_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void RemoveComputers_Button_Click(object sender, RoutedEventArgs e)
         {
             if (!MECM_Tools_Class.isMECM_Connected()) return;
             //Reset log data

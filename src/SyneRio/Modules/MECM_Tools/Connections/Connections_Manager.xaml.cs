@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using BELBELIO;
+using BELBELIO.Modules.MECM_Tools;
 using BELBELIO.RootObjects.Classes.Notifications_Controller;
 using SyneRio.Properties;
 
@@ -33,9 +33,9 @@ namespace SyneRio.Modules.MECM_Tools.Connections
 
             // Must stay before MECM_Connect_Background so the class holds the entered name when
             // the connection starts.
-            BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMServer = MECM_ConnectServer.Text;
+            MECM_Tools_Class.MECMServer = MECM_ConnectServer.Text;
 
-            BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECM_Connect_Background();
+            MECM_Tools_Class.MECM_Connect_Background();
 
         }
         #endregion

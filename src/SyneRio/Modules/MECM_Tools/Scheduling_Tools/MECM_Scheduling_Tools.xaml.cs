@@ -4,7 +4,9 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using BELBELIO.Modules.MECM_Tools;
 using BELBELIO.RootObjects.Classes.Notifications_Controller;
+using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
 
 namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 {
@@ -416,7 +418,7 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
         /// </summary>
         private void Computer_CollectionRefresher_DoWork(object sender, DoWorkEventArgs e)
         {
-            if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected())
+            if (!MECM_Tools_Class.isMECM_Connected())
             {
                 return;
             }
@@ -426,9 +428,9 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
             // In SMS_Collection, CollectionType 2 is a device collection and 1 is a user
             // collection. That is why this list and the user list run the same query with
             // different values.
-            var Results = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2 ORDER BY Name") as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
+            var Results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2 ORDER BY Name") as WqlQueryResultsObject;
 
-            foreach (Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlResultObject wri in Results)
+            foreach (WqlResultObject wri in Results)
             {
                 // DisplayName appends the member count, e.g. "All Desktops - (120)". Name keeps
                 // the bare collection name, and ItemID holds the CollectionID that the script
@@ -499,7 +501,7 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
         private void User_CollectionRefresher_DoWork(object sender, DoWorkEventArgs e)
         {
-            if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected())
+            if (!MECM_Tools_Class.isMECM_Connected())
             {
                 return;
             }
@@ -507,9 +509,9 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
             User_CollectionList.Clear();
 
             // CollectionType 1 selects user collections.
-            var Results = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 1 ORDER BY Name") as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
+            var Results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 1 ORDER BY Name") as WqlQueryResultsObject;
 
-            foreach (Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlResultObject wri in Results)
+            foreach (WqlResultObject wri in Results)
             {
                 List_Info LI = new List_Info
                 {
@@ -577,7 +579,7 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
         private void ApplicationRefresher_DoWork(object sender, DoWorkEventArgs e)
         {
-            if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected())
+            if (!MECM_Tools_Class.isMECM_Connected())
             {
                 return;
             }
@@ -587,9 +589,9 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
             // SMS_ApplicationLatest returns only the latest revision of each application. In a WQL
             // LIKE pattern "_" matches any single character, so this excludes any name with DECOM
             // that has at least one character on each side, e.g. "App-DECOM-1".
-            var Results = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_ApplicationLatest WHERE LocalizedDisplayName NOT LIKE '%_DECOM_%' ORDER BY LocalizedDisplayName") as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
+            var Results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_ApplicationLatest WHERE LocalizedDisplayName NOT LIKE '%_DECOM_%' ORDER BY LocalizedDisplayName") as WqlQueryResultsObject;
 
-            foreach (Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlResultObject wri in Results)
+            foreach (WqlResultObject wri in Results)
             {
                 // The application script addresses applications by Name, so ItemID is not read
                 // when generating application lines.
@@ -660,7 +662,7 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
         private void PackageRefresher_DoWork(object sender, DoWorkEventArgs e)
         {
-            if (!BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.isMECM_Connected())
+            if (!MECM_Tools_Class.isMECM_Connected())
             {
                 return;
             }
@@ -670,9 +672,9 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
             // SMS_Program returns one row per program, so a package with several programs appears
             // once for each. The same "_" single-character wildcard rule applies to the DECOM
             // exclusion here.
-            var Results = BELBELIO.Modules.MECM_Tools.MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Program WHERE PackageName NOT LIKE '%_DECOM_%' ORDER BY PackageName") as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
+            var Results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Program WHERE PackageName NOT LIKE '%_DECOM_%' ORDER BY PackageName") as WqlQueryResultsObject;
 
-            foreach (Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlResultObject wri in Results)
+            foreach (WqlResultObject wri in Results)
             {
                 // DisplayName reads as "Package:Program - (version)". Name holds only the package
                 // name, and ProgramName is kept separately for -ProgramName.

@@ -7,10 +7,8 @@ using System.Windows.Input;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
 using static BELBELIO.Modules.MECM_Tools.MECM_Tools_Class;
-using TextBox = System.Windows.Controls.TextBox;
 using SyneRio.Properties;
 using System.ComponentModel;
-using BELBELIO.RootObjects;
 using BELBELIO.RootObjects.Forms;
 
 namespace SyneRio.Modules.MECM_Tools.Collections.User
@@ -99,7 +97,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                     string ToolTip = "";
                     // The tooltip lists every property on its own line and is shown by
                     // Info_MouseUp.
-                    foreach (KeyValuePair<string, string> Str in objResult.PropertyList) ToolTip = ToolTip + System.Environment.NewLine + Str.Key + ": " + Str.Value;
+                    foreach (KeyValuePair<string, string> Str in objResult.PropertyList) ToolTip = ToolTip + Environment.NewLine + Str.Key + ": " + Str.Value;
                     Collection_Info info_collection = new Collection_Info()
                     {
                         Name = objResult.PropertyList["Name"]??"",
@@ -174,7 +172,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
             {
                 // The collection is created only when left Shift is held down at the moment of the
                 // click.
-                if (System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift))
+                if (Keyboard.IsKeyDown(Key.LeftShift))
                 {
                     loga("Collection not found. Creating (" + Search_Textbox.Text + ")");
                     try
@@ -309,7 +307,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                     CollectionProgressBar.Value = CollectionProgressBar.Value + 1;
                     System.Windows.Forms.Application.DoEvents();
                     QueryStr += ("\"" + usr + "\"," +
-                                 System.Environment.NewLine);
+                                 Environment.NewLine);
                 }
 
                 // Removes the trailing comma and line break but keeps the closing quote. With
@@ -647,7 +645,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                 try
                 {
                     // Any answer other than No goes ahead.
-                    if (System.Windows.MessageBox.Show("Are you sure you want to delete the selected collection(s)?", "Delete collection(s)", MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No)
+                    if (MessageBox.Show("Are you sure you want to delete the selected collection(s)?", "Delete collection(s)", MessageBoxButton.YesNo) == MessageBoxResult.No)
                         return;
                     string strQuery = string.Format(
                         "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 1", EscapeWql(((Collection_Info)Collection_List.SelectedItem).Name));
@@ -711,9 +709,9 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         private void Info_MouseUp(object sender, MouseButtonEventArgs e)
         {
             var window = new Message_Window();
-            window.Message_Text.Text = ((System.Windows.Controls.Image)sender).ToolTip.ToString();
+            window.Message_Text.Text = ((Image)sender).ToolTip.ToString();
             window.Message_Text.Text = window.Message_Text.Text + Environment.NewLine +
-                                       ListDeployments($"{((System.Windows.Controls.Image)sender).Tag}");
+                                       ListDeployments($"{((Image)sender).Tag}");
             window.Show();
         }
 
