@@ -25,12 +25,12 @@ namespace SyneRio.Modules.MECM_Tools.Computer_Management
             CollectionProgressBar.Value = 0;
             loga("Removing Computers");
             // Init progress bar
-            CollectionProgressBar.Maximum = ComputerList_TextBox.Text.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Count();
+            CollectionProgressBar.Maximum = ComputerList_TextBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Count();
             CollectionDeleteDirectPrep(ComputerList_TextBox.Text);
         }
         public void CollectionDeleteDirectPrep(string ComputerList)
         {
-            foreach (string computer in ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string computer in ComputerList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
                 Computer_Info Info = new Computer_Info();
                 Info.ComputerName = computer;
@@ -90,7 +90,7 @@ namespace SyneRio.Modules.MECM_Tools.Computer_Management
             {
                 // If several records share the name, the last ResourceID read is kept; -1 means
                 // none matched.
-                ResourceID = Convert.ToInt32((resource)["ResourceID"].StringValue);
+                ResourceID = Convert.ToInt32(resource["ResourceID"].StringValue);
             }
             return ResourceID;
         }

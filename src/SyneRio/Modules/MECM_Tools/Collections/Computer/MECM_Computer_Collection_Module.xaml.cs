@@ -146,15 +146,14 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			Collection_List.ItemsSource = CollectionList.FindAll(delegate (Collection_Info Cinfo)
 			{
 				// Case-insensitive substring match; empty search text matches every collection.
-				if (Cinfo.Name.ToString().ToUpper().Contains(Search_Textbox.Text.ToUpper() ?? "")) { return true; } else return
-				false;
+				return Cinfo.Name.ToUpper().Contains(Search_Textbox.Text.ToUpper());
 			});
 		}
 		private void Collection_List_MouseUp(object sender, MouseButtonEventArgs e)
 		{
 			if (Collection_List.SelectedItem != null)
 			{
-				Search_Textbox.Text = ((Collection_Info)Collection_List.SelectedItem).Name.ToString();
+				Search_Textbox.Text = ((Collection_Info)Collection_List.SelectedItem).Name;
 			}
 		}
 		private void AddComputers_Button_Click(object sender, RoutedEventArgs e)
@@ -198,7 +197,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			// The line count drives both the add path and the progress range. Up to 50 names with
 			// no "SELECT" get one direct rule per computer; 51 names or more become a single query
 			// rule. For example, 51 lines make one rule named "<hash> - 51".
-			CollectionProgressBar.Maximum = ComputerList_TextBox.Text.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
+			CollectionProgressBar.Maximum = ComputerList_TextBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
 			if (CollectionProgressBar.Maximum <= 50 && !ComputerList_TextBox.Text.ToUpper().Contains("SELECT"))
 			{
 				CollectionAddDirectPrep(ComputerList_TextBox.Text, UpdateCollection);
@@ -250,7 +249,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		{
 			this.loga("Adding Computers to Collection");
 
-			string[] ComputerArray = ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+			string[] ComputerArray = ComputerList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (String Non_Trimmed_ComputerName in ComputerArray)
 			{
 				Computer_Info ComputerInfo = new Computer_Info()
@@ -274,9 +273,9 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 				this.loga("Adding SQL Query Computers to Collection ");
 				// The rule name is a hash of the current UTC time plus the name count, for example
 				// "<hash> - 60".
-				QueryName = DateTime.UtcNow.GetHashCode() + " - " + ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
+				QueryName = DateTime.UtcNow.GetHashCode() + " - " + ComputerList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
 				Query = "select *  from  SMS_R_System where SMS_R_System.Name in (";
-				string[] ComputerArray = ComputerList.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+				string[] ComputerArray = ComputerList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 				foreach (String Non_Trimmed_ComputerName in ComputerArray)
 				{
 					CollectionProgressBar.Value = CollectionProgressBar.Value + 1;
@@ -293,7 +292,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			{
 				this.loga("Adding SQL Query Collection");
 				QueryName = DateTime.UtcNow.GetHashCode() + " - Custom SQL String";
-				Query = ComputerList.ToString();
+				Query = ComputerList;
 			}
 			// Add to Collection
 			CollectionAddQuery(MECMConnection, UpdateCollection, Query, QueryName);
@@ -314,7 +313,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 				};
 
 				// Check Query First
-				IResultObject wqlResultObject = (connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
+				IResultObject wqlResultObject = connection.ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
 
 				// Validating first means a rejected query never adds a rule to the collection.
 				if (wqlResultObject.Properties["ReturnValue"].BooleanValue == false)
@@ -472,8 +471,8 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 
 			this.loga("Removing Computers From Collection");
 
-			CollectionProgressBar.Maximum = ComputerList_TextBox.Text.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
-			string[] ComputerArray = ComputerList_TextBox.Text.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+			CollectionProgressBar.Maximum = ComputerList_TextBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
+			string[] ComputerArray = ComputerList_TextBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (String Non_Trimmed_ComputerName in ComputerArray)
 			{
 				try
@@ -501,11 +500,11 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 					};
 
 					UpdateCollection.ExecuteMethod("DeleteMemberShipRule", inParams);
-					this.loga(($"({Non_Trimmed_ComputerName}) was removed from the collection ({Search_Textbox.Text})"));
+					this.loga($"({Non_Trimmed_ComputerName}) was removed from the collection ({Search_Textbox.Text})");
 				}
 				catch (Exception ex)
 				{
-					this.loga(($"Error removing computer ({Non_Trimmed_ComputerName}) from collection ({Search_Textbox.Text}). {ex.Message}"));
+					this.loga($"Error removing computer ({Non_Trimmed_ComputerName}) from collection ({Search_Textbox.Text}). {ex.Message}");
 				}
 			}
 			try
@@ -568,7 +567,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		private delegate void LogAcallback(string text);
 		private void loga(string log)
 		{
-			OutPut_Log.Text = OutPut_Log.Text + DateTime.Now.ToString() + " " + log + Environment.NewLine;
+			OutPut_Log.Text = OutPut_Log.Text + DateTime.Now + " " + log + Environment.NewLine;
 
 			// Keeps the log at 5000 lines by dropping the oldest line until under the limit.
 			while (this.OutPut_Log.LineCount > 5000)
@@ -653,18 +652,18 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		public void DeleteCollection(WqlConnectionManager connection, string collectionIDToDelete)
 		{
-			loga(($"Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name})"));
+			loga($"Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name})");
 
 			try
 			{
 				// The instance path is keyed by CollectionID, escaped the same way as WQL
 				// literals.
 				connection.GetInstance("SMS_Collection.CollectionID='" + EscapeWql(collectionIDToDelete) + "'").Delete();
-				loga(($"Removed Collection ({((Collection_Info)Collection_List.SelectedItem).Name})"));
+				loga($"Removed Collection ({((Collection_Info)Collection_List.SelectedItem).Name})");
 			}
 			catch (SmsException e)
 			{
-				loga(($"Error Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name}: {e.Message})"));
+				loga($"Error Removing Collection ({((Collection_Info)Collection_List.SelectedItem).Name}: {e.Message})");
 			}
 		}
 		private void CollectionAddType_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -144,8 +144,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                 {
                     // A case-insensitive substring match, so empty search text matches every
                     // collection.
-                    if (Cinfo.Name.ToString().ToUpper().Contains(Search_Textbox.Text.ToUpper() ?? "")) return true;
-                    return false;
+                    return Cinfo.Name.ToUpper().Contains(Search_Textbox.Text.ToUpper());
                 });
         }
 
@@ -153,7 +152,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         {
             // Clicking a row copies its name into the search box, which every add, remove and
             // refresh action targets.
-            if (Collection_List.SelectedItem != null) Search_Textbox.Text = ((Collection_Info)Collection_List.SelectedItem).Name.ToString();
+            if (Collection_List.SelectedItem != null) Search_Textbox.Text = ((Collection_Info)Collection_List.SelectedItem).Name;
         }
 
         private void AddUsers_Button_Click(object sender, RoutedEventArgs e)
@@ -203,7 +202,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                 }
             }
 
-            CollectionProgressBar.Maximum = UserList_TextBox.Text.ToString()
+            CollectionProgressBar.Maximum = UserList_TextBox.Text
                 .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
             // Direct rules are used only for 50 or fewer lines that contain no "SELECT". A list of
             // 60 names becomes a single query rule, and any text containing SELECT is used as the
@@ -265,7 +264,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         public void CollectionAddDirectPrep(string? UserList, WqlResultObject UpdateCollection)
         {
             loga("Adding Computers to Collection");
-            foreach (string usr in UserList.ToString().Split(new[] { Environment.NewLine },
+            foreach (string usr in UserList.Split(new[] { Environment.NewLine },
                          StringSplitOptions.RemoveEmptyEntries))
             {
                 string user = usr;
@@ -293,21 +292,21 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                 // Builds the rule name from the hash of the current UTC time plus the line count,
                 // for example "-1234567 - 60". The hash can be negative.
                 ruleName =
-                    DateTime.UtcNow.GetHashCode() + " - " + UserList.ToString()
+                    DateTime.UtcNow.GetHashCode() + " - " + UserList
                         .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
-                QueryStr = ("SELECT * FROM SMS_R_User where SMS_R_User.UniqueUserName in (");
+                QueryStr = "SELECT * FROM SMS_R_User where SMS_R_User.UniqueUserName in (";
 
                 // The list is split into an array before the loop starts. Clearing the text box
                 // from ValueChanged on the last increment therefore does not shorten it.
-                foreach (string usr in UserList.ToString().Split(new[] { Environment.NewLine },
+                foreach (string usr in UserList.Split(new[] { Environment.NewLine },
                              StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Each increment may fire ValueChanged. DoEvents lets the bar repaint while
                     // this loop holds the UI thread.
                     CollectionProgressBar.Value = CollectionProgressBar.Value + 1;
                     System.Windows.Forms.Application.DoEvents();
-                    QueryStr += ("\"" + usr + "\"," +
-                                 Environment.NewLine);
+                    QueryStr += "\"" + usr + "\"," +
+                                Environment.NewLine;
                 }
 
                 // Removes the trailing comma and line break but keeps the closing quote. With
@@ -482,11 +481,11 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                 return;
 
             loga("Removing User From Collection");
-            CollectionProgressBar.Maximum = UserList_TextBox.Text.ToString()
+            CollectionProgressBar.Maximum = UserList_TextBox.Text
                 .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length;
             // The split array is fixed before the loop starts. Each line is counted before it is
             // processed, so skipped and failed users still advance the bar.
-            foreach (string usr in UserList_TextBox.Text.ToString().Split(new[] { Environment.NewLine },
+            foreach (string usr in UserList_TextBox.Text.Split(new[] { Environment.NewLine },
                          StringSplitOptions.RemoveEmptyEntries))
                 try
                 {
