@@ -6,16 +6,9 @@ using System.Collections.Generic;
 
 namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
 {
-    public class WqlConnectionManager : IDisposable
+    public class WqlConnectionManager
     {
         public WqlConnectionManager(SmsNamedValuesDictionary namedValues)
-        {
-        }
-
-        /// <summary>
-        /// Holds nothing to release: the site lives in memory.
-        /// </summary>
-        public void Dispose()
         {
         }
 

@@ -84,7 +84,6 @@ namespace SyneRio.Modules.MECM_Tools.Computer_Management
         public int GetResourceId(string ComputerName)
         {
             int ResourceID = -1;
-            using var wqlConnection = new WqlConnectionManager(new SmsNamedValuesDictionary());
             var queryResults = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("Select ResourceID From SMS_R_System Where Name ='" + EscapeWql(ComputerName) + "'");
             foreach (IResultObject resource in queryResults)
             {

@@ -183,7 +183,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 						MoveConsoleFolderItem(MECMConnection, UpdateCollection["CollectionID"].StringValue, 5000, 0, Int32.Parse(ParentFolderID_TextBlock.Text));
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					loga("Error creating (" + Search_Textbox.Text + ")");
 					return;
@@ -297,9 +297,6 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			// Add to Collection
 			CollectionAddQuery(MECMConnection, UpdateCollection, Query, QueryName);
 
-			// The built query is discarded and the input cleared once the rule has been submitted.
-			Query = "";
-			QueryName = "";
 			//Update TextBox
 			ComputerList_TextBox.Text = "";
 		}
@@ -367,17 +364,17 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 			{
 				return;
 			}
-			Computer_Info Collection_Info = (Computer_Info)Info;
+			Computer_Info ComputerInfo = (Computer_Info)Info;
 			// Delegates used to marshal calls back to the UI thread.
 			LogAcallback LogAC = new LogAcallback(this.loga);
 			pbUpdatecallback PBUc = new pbUpdatecallback(this.pbUpdate);
 
 			try
 			{
-				int ResourceId = GetResourceId(Collection_Info.ComputerName);
+				int ResourceId = GetResourceId(ComputerInfo.ComputerName);
 				if (ResourceId == -1)
 				{
-					this.Dispatcher.Invoke(LogAC, "No ResourceID found for (" + Collection_Info.ComputerName + ")");
+					this.Dispatcher.Invoke(LogAC, "No ResourceID found for (" + ComputerInfo.ComputerName + ")");
 					this.Dispatcher.Invoke(PBUc, 1);
 					return;
 				}
@@ -394,12 +391,12 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 					{ "collectionRule", CollectionRule }
 				};
 
-				Collection_Info.CollectionObject.ExecuteMethod("AddMembershipRule", inParams);
-				this.Dispatcher.Invoke(LogAC, "(" + Collection_Info.ComputerName + ") was added to the collection (" + Collection_Info.CollectionName + ")");
+				ComputerInfo.CollectionObject.ExecuteMethod("AddMembershipRule", inParams);
+				this.Dispatcher.Invoke(LogAC, "(" + ComputerInfo.ComputerName + ") was added to the collection (" + ComputerInfo.CollectionName + ")");
 			}
 			catch (Exception e)
 			{
-				this.Dispatcher.Invoke(LogAC, "Error adding computer (" + Collection_Info.ComputerName + ") to collection (" + Collection_Info.CollectionName + "). " + e.Message);
+				this.Dispatcher.Invoke(LogAC, "Error adding computer (" + ComputerInfo.ComputerName + ") to collection (" + ComputerInfo.CollectionName + "). " + e.Message);
 			}
 			this.Dispatcher.Invoke(PBUc, 1);
 		}
@@ -533,13 +530,12 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 		}
 		public int DeleteResource(String ComputerName)
 		{
-			int Deleted = -1;
 			foreach (IResultObject ComputerResult in MECMConnection.QueryProcessor.ExecuteQuery("Select ResourceID From SMS_R_System Where Name ='" + EscapeWql(ComputerName) + "'"))
 			{
 				// Deletes every SMS_R_System record with this name, not just one.
 				ComputerResult.Delete();
 			}
-			return Deleted;
+			return -1;
 		}
 		public void MoveConsoleFolderItem(WqlConnectionManager connection, string itemObjectID, int objectType, int sourceContainerID, int destinationContainerID)
 		{
@@ -644,7 +640,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.Computer
 						loga("Removed Collection (" + ((Collection_Info)Collection_List.SelectedItem).Name + ") This will take a moment to reflect in MECM. Please refresh to see the updates.");
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					loga("Error Removing Collection (" + ((Collection_Info)Collection_List.SelectedItem).Name + ")");
 				}

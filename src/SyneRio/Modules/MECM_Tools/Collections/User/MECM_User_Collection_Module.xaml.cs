@@ -64,10 +64,10 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         {
             Search_Textbox.Text = "";
             loga("Refreshing Collection List");
-            BackgroundWorker worker1 = new BackgroundWorker() { WorkerReportsProgress = true };
-            worker1.DoWork += CollectionRefresher_DoWork;
-            worker1.RunWorkerCompleted += CollectionRefresher_RunWorkerCompleted;
-            worker1.RunWorkerAsync();
+            BackgroundWorker worker = new BackgroundWorker() { WorkerReportsProgress = true };
+            worker.DoWork += CollectionRefresher_DoWork;
+            worker.RunWorkerCompleted += CollectionRefresher_RunWorkerCompleted;
+            worker.RunWorkerAsync();
         }
 
         private void CollectionRefresher_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -261,7 +261,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
             return update_collection;
         }
 
-        public void CollectionAddDirectPrep(string? UserList, WqlResultObject UpdateCollection)
+        public void CollectionAddDirectPrep(string UserList, WqlResultObject UpdateCollection)
         {
             loga("Adding Computers to Collection");
             foreach (string usr in UserList.Split(new[] { Environment.NewLine },
@@ -282,7 +282,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
             }
         }
 
-        public void CollectionAddQueryPrep(string? UserList, WqlResultObject UpdateCollection)
+        public void CollectionAddQueryPrep(string UserList, WqlResultObject UpdateCollection)
         {
             string ruleName = "";
             string QueryStr = "";
@@ -328,8 +328,6 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
 
             CollectionAddQuery(MECMConnection, UpdateCollection, QueryStr, ruleName);
 
-            QueryStr = "";
-            ruleName = "";
             UserList_TextBox.Text = "";
         }
 
@@ -461,7 +459,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
             string strQuery =
                 string.Format(
                     "SELECT * FROM SMS_Collection Where Name = '{0}' AND CollectionType = 1", EscapeWql(Search_Textbox.Text));
-            WqlResultObject? Collection_Info = null;
+            WqlResultObject updateCollection = null;
             // Unlike GetCollectionByName, the last match wins here. If there is no match the
             // method returns without logging.
             if (MECMConnection.QueryProcessor.ExecuteQuery(strQuery)
@@ -470,14 +468,11 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                 // Walk through the results.
                 foreach (WqlResultObject queryObj in wqlResults)
                 {
-                    Collection_Info = queryObj;
+                    updateCollection = queryObj;
                 }
             }
 
-            WqlResultObject? result1 = null;
-            result1 = Collection_Info;
-
-            if (result1 == null)
+            if (updateCollection == null)
                 return;
 
             loga("Removing User From Collection");
@@ -496,8 +491,8 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
                     // Same backslash doubling as the direct add, since GetResourceId escapes
                     // quotes only. The log lines show the name as typed.
                     if (user.IndexOf("\\\\") == -1) user = user.Replace("\\", "\\\\");
-                    int resouceId = GetResourceId(user);
-                    if (resouceId == -1)
+                    int resourceId = GetResourceId(user);
+                    if (resourceId == -1)
                     {
                         loga("No ResourceID found for (" + usr + ")");
                         continue;
@@ -506,11 +501,11 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
 
                     IResultObject insertRule = MECMConnection.CreateInstance("SMS_CollectionRuleDirect");
                     insertRule["ResourceClassName"].StringValue = "SMS_R_User";
-                    insertRule["ResourceID"].IntegerValue = resouceId;
+                    insertRule["ResourceID"].IntegerValue = resourceId;
 
                     Dictionary<String, Object> inParams = new Dictionary<String, Object>();
                     inParams["collectionRule"] = insertRule;
-                    result1.ExecuteMethod("DeleteMemberShipRule", inParams);
+                    updateCollection.ExecuteMethod("DeleteMemberShipRule", inParams);
                     loga($"({usr}) was removed from the collection ({Search_Textbox.Text})");
                 }
                 catch (Exception er)
@@ -523,7 +518,7 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
             {
                 Dictionary<String, Object> inParamsUpdateRule = new Dictionary<String, Object>();
                 inParamsUpdateRule["IncludeSubCollections"] = false;
-                result1.ExecuteMethod("RequestRefresh", inParamsUpdateRule);
+                updateCollection.ExecuteMethod("RequestRefresh", inParamsUpdateRule);
             }
             catch (Exception er)
             {
@@ -534,7 +529,6 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
         public int GetResourceId(string UserName)
         {
             int result = -1;
-            using var wqlConnection = new WqlConnectionManager(new SmsNamedValuesDictionary());
             foreach (IResultObject instance in MECMConnection.QueryProcessor
                          .ExecuteQuery("Select ResourceID From SMS_R_User Where UniqueUserName ='" +
                                        EscapeWqlQuote(UserName) + "'"))
@@ -547,15 +541,13 @@ namespace SyneRio.Modules.MECM_Tools.Collections.User
 
         public int DeleteResource(string UserName)
         {
-            int result = -1;
-            using var wqlConnection = new WqlConnectionManager(new SmsNamedValuesDictionary());
             foreach (IResultObject instance in MECMConnection.QueryProcessor
                          .ExecuteQuery("Select ResourceID From SMS_R_User Where UniqueUserName ='" +
                                        EscapeWqlQuote(UserName) + "'"))
             {
                 instance.Delete();
             }
-            return result;
+            return -1;
         }
 
         public void MoveConsoleFolderItem(
