@@ -1,7 +1,4 @@
-using Microsoft.CSharp.RuntimeBinder;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 
 namespace BELBELIO.Modules.Tab_Module

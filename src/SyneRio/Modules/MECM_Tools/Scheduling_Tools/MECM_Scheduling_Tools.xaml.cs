@@ -152,7 +152,7 @@ namespace SyneRio.Modules.MECM_Tools.Scheduling_Tools
 
                 // This line is always appended, so with nothing selected the copied script
                 // contains only this message.
-                Script = Script + $"Write-Host 'Scheduling Complete!'" + Environment.NewLine;
+                Script = Script + "Write-Host 'Scheduling Complete!'" + Environment.NewLine;
 
                 Clipboard.SetText(Script);
                 Notifications.NLA("Script copied to the clipboard.");
